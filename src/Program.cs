@@ -101,7 +101,7 @@ internal sealed class Updater
         this.root = Path.GetFullPath(root); this.manifestUrl = manifestUrl;
         this.allowedHosts = new(allowedHosts ?? new[] { "download.gamehost.example", "gamehost.example" }, StringComparer.OrdinalIgnoreCase);
         Directory.CreateDirectory(this.root); statePath = Path.Combine(this.root, ".gl-launcher-state-v161.json");
-        var handler = new HttpClientHandler { AutomaticDecompression = System.Net.DecompressionMethods.All, AllowAutoRedirect = true, MaxAutomaticRedirections = 5 };
+        var handler = new HttpClientHandler { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate, AllowAutoRedirect = true, MaxAutomaticRedirections = 5 };
         // There is no client timeout, so long downloads are bounded only by cancellation.
         http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("SelvaNor/1.6.1");
@@ -175,7 +175,7 @@ internal sealed class Updater
         // Redirects are followed automatically, so the final URI is checked against the host list
         // as well.
         ValidateUrl(response.RequestMessage?.RequestUri?.AbsoluteUri ?? manifestUrl);
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         return await JsonSerializer.DeserializeAsync<ManifestRoot>(stream, cancellationToken: ct)
             ?? throw new InvalidDataException("Manifest-ის ფორმატი არასწორია.");
     }
@@ -262,10 +262,10 @@ internal sealed class Updater
         // Content-Length. For example, 4 MB already on disk plus a 6 MB body gives 10 MB. If
         // neither is known, the total is 0 and file progress stays at 0.
         var expectedTotal = f.size ?? offset + (response.Content.Headers.ContentLength ?? 0);
-        await using var input = await response.Content.ReadAsStreamAsync(ct);
+        using var input = await response.Content.ReadAsStreamAsync(ct);
         // Close the write handle before verifying/renaming: Windows will not
         // Replace a still-open source even when its bytes hash correctly.
-        await using (var output = new FileStream(temp, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.Read, 1024 * 1024, true))
+        using (var output = new FileStream(temp, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.Read, 1024 * 1024, true))
         {
             // session counts only the bytes from this request, so the reported speed excludes the
             // resumed offset.
@@ -356,7 +356,7 @@ internal sealed class Updater
 
     private static async Task<bool> HashMatchesAsync(string path, string expected, CancellationToken ct)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true);
         var hash = await System.Security.Cryptography.SHA256.HashDataAsync(stream, ct);
         // ToHexString returns uppercase, so the comparison ignores case.
         return Convert.ToHexString(hash).Equals(expected, StringComparison.OrdinalIgnoreCase);
