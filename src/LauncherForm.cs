@@ -15,7 +15,7 @@ internal sealed class LauncherForm : Form
     readonly GoldButton play = new("START GAME", true), check = new("CHECK FILES"), repair = new("REPAIR / UPDATE"), pause = new("PAUSE DOWNLOAD");
     public LauncherForm()
     {
-        clientRoot = ResolveClientRoot(); updater = new Updater(clientRoot, "https://download.game-portal.example/manifest.json", null);
+        clientRoot = ResolveClientRoot(); updater = new Updater(clientRoot, Updater.DefaultManifestUrl, null);
         // The mutex name uses the first 16 hex characters of a SHA-256 hash of the client path, so
         // each client folder gets its own one-launcher lock. Launchers for different folders can
         // run side by side. The "Local\" prefix limits the lock to the current Windows session.
