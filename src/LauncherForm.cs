@@ -119,9 +119,10 @@ internal sealed class LauncherForm : Form
     string? FindGameExe(){foreach(var n in new[]{@"system\L2.exe",@"system\l2.exe",@"system\LineageII.exe","LineageII.exe","L2.exe"}){var p=Path.Combine(clientRoot,n);if(File.Exists(p))return p;}return null;}
     /// <summary>
     /// MainModule can throw for processes the user cannot inspect, so those are skipped. Only a
-    /// game started from inside clientRoot blocks an update.
+    /// game started from inside clientRoot blocks an update; the trailing separator keeps a sibling
+    /// folder such as "Lanveto-c4-old" out. Every process object is disposed on the way out.
     /// </summary>
-    bool GameIsRunning(){foreach(var p in Process.GetProcesses()){try{if(p.ProcessName.Equals("L2",StringComparison.OrdinalIgnoreCase)||p.ProcessName.Equals("LineageII",StringComparison.OrdinalIgnoreCase))if(p.MainModule?.FileName?.StartsWith(clientRoot,StringComparison.OrdinalIgnoreCase)==true)return true;}catch{}}return false;}
+    bool GameIsRunning(){var all=Process.GetProcesses();try{foreach(var p in all){try{if(p.ProcessName.Equals("L2",StringComparison.OrdinalIgnoreCase)||p.ProcessName.Equals("LineageII",StringComparison.OrdinalIgnoreCase))if(p.MainModule?.FileName?.StartsWith(clientRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)==true)return true;}catch{}}return false;}finally{foreach(var p in all)p.Dispose();}}
     void SetReady(bool value,string message){ready=value;readyState.Text=message;readyState.ForeColor=value?Green:Gold;SetButtons();}
     /// <summary>
     /// Play needs a ready client and no update in progress. Check and repair are only blocked while

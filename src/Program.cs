@@ -245,18 +245,19 @@ internal sealed class Updater
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         var temp = destination + ".glupdate." + f.sha256[..12];
         var offset = File.Exists(temp) ? new FileInfo(temp).Length : 0L;
-        // A partial file longer than the expected size cannot be a prefix of it, so the download
-        // starts over.
-        if (f.size.HasValue && offset > f.size.Value) { File.Delete(temp); offset = 0; }
+        // A partial file as long as the expected size or longer leaves nothing to resume (a range
+        // from its end is not satisfiable), so the download starts over.
+        if (f.size.HasValue && offset >= f.size.Value) { File.Delete(temp); offset = 0; }
         using var request = new HttpRequestMessage(HttpMethod.Get, f.url);
         if (offset > 0) request.Headers.Range = new(offset, null);
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         ValidateUrl(response.RequestMessage?.RequestUri?.AbsoluteUri ?? f.url);
         // The server ignored the Range header and sent the whole body, so the partial file is
         // dropped and writing starts over from byte 0. Any other non-206 reply either throws for
-        // an error status or throws IOException, which the retry loop picks up.
+        // an error status or throws IOException, which the retry loop picks up. A 416 means the
+        // partial file reaches the end already, so it is dropped and the retry starts over.
         if (offset > 0 && response.StatusCode == HttpStatusCode.OK) { offset = 0; File.Delete(temp); }
-        else if (offset > 0 && response.StatusCode != HttpStatusCode.PartialContent) { response.EnsureSuccessStatusCode(); throw new IOException("სერვერმა ჩამოტვირთვის გაგრძელება არ მიიღო."); }
+        else if (offset > 0 && response.StatusCode != HttpStatusCode.PartialContent) { if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) File.Delete(temp); response.EnsureSuccessStatusCode(); throw new IOException("სერვერმა ჩამოტვირთვის გაგრძელება არ მიიღო."); }
         response.EnsureSuccessStatusCode();
         // When the manifest gives no size, the total is the resumed offset plus the remaining
         // Content-Length. For example, 4 MB already on disk plus a 6 MB body gives 10 MB. If

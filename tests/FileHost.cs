@@ -6,8 +6,8 @@ using System.Text.Json;
 
 namespace SelvaNor.Tests;
 
-// A plain-HTTP download host on localhost: serves manifest.json and /files/PATH, honours Range unless told not to,
-// and can cut one response after CutAfter bytes, once CutWhen is cancelled.
+// A plain-HTTP download host on localhost: serves manifest.json and /files/PATH, honours Range unless told not to
+// (416 for a range from the end on), and can cut one response after CutAfter bytes, once CutWhen is cancelled.
 internal sealed class FileHost : IDisposable
 {
     readonly HttpListener listener = new();
@@ -39,9 +39,10 @@ internal sealed class FileHost : IDisposable
             ? Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { version = "1", files = Manifest ?? Files.Select(f => Entry(f.Key, f.Value)).ToArray() }))
             : Files[Uri.UnescapeDataString(path.Substring("/files/".Length))];
         var from = range != null && !IgnoreRange ? int.Parse(range.Substring("bytes=".Length).TrimEnd('-')) : 0;
-        response.StatusCode = from > 0 ? 206 : 200;
-        if (from > 0) response.AddHeader("Content-Range", $"bytes {from}-{body.Length - 1}/{body.Length}");
+        response.StatusCode = from == 0 ? 200 : from < body.Length ? 206 : 416;
+        if (response.StatusCode == 206) response.AddHeader("Content-Range", $"bytes {from}-{body.Length - 1}/{body.Length}");
         lock (Requests) Requests.Add($"{path} {range} {response.StatusCode}".Replace("  ", " "));
+        if (response.StatusCode == 416) { response.Close(); return; }
         response.ContentLength64 = body.Length - from;
         var cut = path == "/manifest.json" ? -1 : Interlocked.Exchange(ref CutAfter, -1);
         response.OutputStream.Write(body, from, cut >= 0 ? cut : body.Length - from);

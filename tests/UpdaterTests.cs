@@ -72,6 +72,20 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task ACompletePartFileLeftByAFailedReplaceIsDroppedAndFetchedAgain()
+    {
+        var data = Bytes(4000, 1); var sha = FileHost.Sha256(data); host.Files["big.bin"] = data; Directory.CreateDirectory(root);
+        foreach (var (size, requests) in new[] { ((long?)data.Length, "/files/big.bin 200"), (null, "/files/big.bin bytes=4000- 416,/files/big.bin 200") })
+        {
+            File.WriteAllBytes(Local("big.bin.glupdate." + sha.Substring(0, 12)), data); File.Delete(Local("big.bin")); lock (host.Requests) host.Requests.Clear();
+            host.Manifest = [new { path = "big.bin", sha256 = sha, size, url = host.Url + "files/big.bin" }];
+            Assert.True(await Run(true));
+            Assert.Equal(requests, string.Join(",", FileRequests()));
+            Assert.Equal(data, File.ReadAllBytes(Local("big.bin")));
+        }
+    }
+
+    [Fact]
     public async Task ALostConnectionIsRetriedAndResumed()
     {
         host.Files["big.bin"] = Bytes(400_000, 1); host.CutAfter = 100_000;
