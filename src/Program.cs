@@ -1,9 +1,5 @@
 using System.Diagnostics;
-using System.Drawing;
-using System.IO.Compression;
 using System.Net;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
