@@ -97,7 +97,7 @@ internal sealed class Updater
         this.root = Path.GetFullPath(root); this.manifestUrl = manifestUrl;
         this.allowedHosts = new(allowedHosts ?? new[] { "download.gamehost.example", "gamehost.example" }, StringComparer.OrdinalIgnoreCase);
         Directory.CreateDirectory(this.root); statePath = Path.Combine(this.root, ".gl-launcher-state-v161.json");
-        var handler = new HttpClientHandler { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate, AllowAutoRedirect = true, MaxAutomaticRedirections = 5 };
+        var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate, AllowAutoRedirect = true, MaxAutomaticRedirections = 5 };
         // There is no client timeout, so long downloads are bounded only by cancellation.
         http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("SelvaNor/1.6.1");
