@@ -154,7 +154,7 @@ internal sealed class LauncherForm : Form
     /// </summary>
     LinkLabel Link(string text,int x,int y,string target){var l=new LinkLabel{Text=text,Location=new(x,y),Size=new(112,27),TextAlign=ContentAlignment.MiddleCenter,Font=new("Georgia",9,FontStyle.Bold),LinkColor=Gold,ActiveLinkColor=Pale,BackColor=Color.Transparent};l.LinkClicked+=(_,_)=>{if(target.StartsWith("https://",StringComparison.OrdinalIgnoreCase))OpenUrl(target);else Process.Start(new ProcessStartInfo(target){UseShellExecute=true});};return l;}
     static void OpenUrl(string url){try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}catch(Exception ex){MessageBox.Show(ex.Message,"LanveTo");}}
-    void DragDown(object? b,MouseEventArgs e){if(e.Button==MouseButtons.Left){dragging=true;dragOffset=e.Location;}}
+    void DragDown(object? sender,MouseEventArgs e){if(e.Button==MouseButtons.Left){dragging=true;dragOffset=e.Location;}}
     /// <summary>
     /// dragOffset is relative to the pressed control. The form is placed so that point stays under
     /// the cursor.
